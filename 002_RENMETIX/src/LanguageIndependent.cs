@@ -29,6 +29,8 @@ namespace RENMETIX
         ClientUploadingDone = 5,
         ServerImporting = 6,
         Finished = 7,
+        Ended = 8,
+        WaitingSignalRResult = 9,
     }
 
     /// <summary>

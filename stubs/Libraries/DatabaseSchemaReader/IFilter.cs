@@ -1,0 +1,19 @@
+// Stand-in for the outside library DatabaseSchemaReader (its Telvirio IFilter); not the real
+// library.
+using System.Collections.Generic;
+
+namespace Telvirio.Data.Filters
+{
+    /// <summary>
+    /// Decides which schema objects, by name, are left out of a read.
+    /// </summary>
+    public interface IFilter
+    {
+        /// <summary>
+        /// The patterns the filter excludes by.
+        /// </summary>
+        IList<string> FilterExclusions { get; }
+
+        bool Exclude(string name);
+    }
+}
