@@ -43,7 +43,7 @@ namespace RENMETIX.Client
             await _connectionManager.Current.Server.DownloadFile(versionInfo.File, setupFile, cancellationToken).ConfigureAwait(false);
             _connectionManager.Current.ReportBack(command, $"Launching setup ({setupFile})");
             using (var sc = new ServiceController(C3ClientAdminService.C3ClientAdminService.ServiceName))
-                sc.ExecuteCommand((int)RemoteCommand.RunUpdate);
+                sc.ExecuteCommand((int)CustomCommand.RunUpdate);
         }
        
     }

@@ -20,7 +20,7 @@ namespace RENMETIX.Client
             _connectionManager.Current.ReportBack(command, "Restarting Service...");
 
             using (var sc = new ServiceController(C3ClientAdminService.C3ClientAdminService.ServiceName))
-                sc.ExecuteCommand((int)RemoteCommand.Restart);
+                sc.ExecuteCommand((int)CustomCommand.RunRestart);
 
             return Task.CompletedTask;
         }
