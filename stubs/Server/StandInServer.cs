@@ -65,6 +65,11 @@ namespace C3ServerStandIn
         }
 
         /// <summary>
+        /// The URL it listens on, ending in '/'.
+        /// </summary>
+        public string Url => _url;
+
+        /// <summary>
         /// Every line the server prints.
         /// </summary>
         public event Action<string> Log;
