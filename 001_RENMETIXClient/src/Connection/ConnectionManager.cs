@@ -74,7 +74,6 @@ namespace RENMETIX.Client.Connection
 
         public void Dispose()
         {
-            StopAll();
             foreach (var url in _connections.Keys.ToList())
                 StopAndRemove(url);
 
