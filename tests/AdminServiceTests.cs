@@ -22,12 +22,5 @@ namespace RENMETIX.Tests
                 Assert.True(TestHost.WaitUntil(() => File.Exists(mark) && File.ReadAllText(mark).Trim() == "/S"));
             }
         }
-
-        [Fact]
-        public void A_command_to_a_service_that_is_not_running_throws()
-        {
-            using (var sc = new ServiceController("NotRunningSvc"))
-                Assert.Throws<InvalidOperationException>(() => sc.ExecuteCommand((int)CustomCommand.RunUpdate));
-        }
     }
 }

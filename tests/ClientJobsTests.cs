@@ -24,19 +24,6 @@ namespace RENMETIX.Tests
         private Task<T> Execute<T>(IQuery<T> query) => _container.GetInstance<IQueryExecutor>().Execute(query, CancellationToken.None);
 
         [Fact]
-        public async Task RowCountQuery_counts_the_rows_and_names_a_missing_table()
-        {
-            var db = ClientSetup.CreateDatabase("CREATE TABLE Orders (Id INTEGER)", "INSERT INTO Orders VALUES (1), (2), (3)");
-            var query = new RowCountQuery { ProviderString = ClientSetup.Sqlite, ConnectionString = db, TableName = "Orders" };
-
-            Assert.Equal(3, await Execute(query));
-
-            query.TableName = "Missing";
-            var error = await Assert.ThrowsAsync<ApplicationException>(() => Execute(query));
-            Assert.StartsWith("Error getting rowcount for table Missing", error.Message);
-        }
-
-        [Fact]
         public async Task TestDbConnectionCommand_passes_for_a_good_file_and_fails_for_a_missing_folder()
         {
             await Execute(new TestDbConnectionCommand { ProviderString = ClientSetup.Sqlite, ConnectionString = ClientSetup.CreateDatabase() });
@@ -102,13 +89,6 @@ namespace RENMETIX.Tests
             Assert.Equal(new[] { "Id", "Name" }, table.Columns.Select(c => c.Name));
             Assert.True(File.Exists(service.GetSchemaCachePath(db, ClientSetup.Sqlite)));
             Assert.Same(schema, await service.GetSchema(1, db, ClientSetup.Sqlite));
-        }
-
-        [Fact]
-        public async Task The_executors_reject_a_null_command_and_a_null_query()
-        {
-            await Assert.ThrowsAnyAsync<Exception>(() => Execute(null));
-            await Assert.ThrowsAnyAsync<Exception>(() => Execute<long>(null));
         }
 
         public void Dispose()

@@ -199,7 +199,7 @@ namespace RENMETIX.Tests
                 var finished = await c.Server.WaitFor("SignalInvokeFinished");
                 Assert.True(Is(finished.Data, InvokeStatus.Success), finished.Data.ToString());
                 Assert.Equal("offered setup", File.ReadAllText(downloaded));
-                Assert.True(TestHost.WaitUntil(() => admin.Printed("Custom command 128 received.")));
+                Assert.True(TestHost.WaitUntil(() => admin.Printed("Launching setup (" + downloaded)));
             }
 
             using (var c = new Connected(FileVersion.MyVersion.ToString(), setup))

@@ -19,8 +19,6 @@ namespace C3ServerStandIn
     public sealed partial class StandInServer
     {
         private readonly object _dataLock = new object();
-        private readonly Dictionary<int, string> _schemas = new Dictionary<int, string>();
-        private readonly Dictionary<int, JArray> _fileLists = new Dictionary<int, JArray>();
         private readonly Dictionary<string, Tuple<long, long>> _heldFiles = new Dictionary<string, Tuple<long, long>>();
 
         private Reply HandleApi(HttpListenerRequest request, string route)
@@ -68,10 +66,6 @@ namespace C3ServerStandIn
                 case "refreshfiles":
                     int fileSourceId = IntHeader(request, "FileSourceId");
                     var files = JArray.Parse(BodyText(request));
-                    lock (_dataLock)
-                    {
-                        _fileLists[fileSourceId] = files;
-                    }
                     Record("RefreshFiles", new JObject { ["FileSourceId"] = fileSourceId, ["Files"] = files }, clientId, $"file source {fileSourceId}: {files.Count} file(s)");
                     return Status(200);
                 case "initfileuploadstatuses":
@@ -122,7 +116,6 @@ namespace C3ServerStandIn
             {
                 lock (_dataLock)
                 {
-                    _schemas[dbSourceId] = text;
                     File.WriteAllText(SchemaPath(dbSourceId), text);
                 }
                 Record("UploadSchema", new JObject { ["DbSourceId"] = dbSourceId }, clientId, $"source {dbSourceId}: {text.Length} chars");
@@ -190,10 +183,6 @@ namespace C3ServerStandIn
         {
             lock (_dataLock)
             {
-                if (_schemas.TryGetValue(dbSourceId, out string schema))
-                {
-                    return schema;
-                }
                 return File.Exists(SchemaPath(dbSourceId)) ? File.ReadAllText(SchemaPath(dbSourceId)) : null;
             }
         }

@@ -48,15 +48,6 @@ namespace C3ServerStandIn
 
         public StandInServer(string url, string uploadFolder, string updateVersion = null, string updateSetupFile = null)
         {
-            if (url == null)
-            {
-                throw new ArgumentNullException(nameof(url));
-            }
-            if (uploadFolder == null)
-            {
-                throw new ArgumentNullException(nameof(uploadFolder));
-            }
-
             _url = url.EndsWith("/", StringComparison.Ordinal) ? url : url + "/";
             _basePath = new Uri(_url).AbsolutePath;
             _uploadFolder = Path.GetFullPath(uploadFolder);
@@ -73,20 +64,6 @@ namespace C3ServerStandIn
         /// Every line the server prints.
         /// </summary>
         public event Action<string> Log;
-
-        /// <summary>
-        /// A snapshot of everything recorded so far.
-        /// </summary>
-        public IReadOnlyList<ServerEvent> Events
-        {
-            get
-            {
-                lock (_eventLock)
-                {
-                    return _events.ToArray();
-                }
-            }
-        }
 
         public void Start()
         {

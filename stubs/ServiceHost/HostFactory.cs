@@ -20,9 +20,6 @@ namespace Topshelf
         /// </summary>
         public static void Run(Action<HostConfigurator> configure)
         {
-            if (configure == null)
-                throw new ArgumentNullException(nameof(configure));
-
             var configurator = new HostConfigurator();
             configure(configurator);
             var service = configurator.ServiceHandle;

@@ -16,7 +16,7 @@ namespace System.ServiceProcess
 
         public ServiceController(string serviceName)
         {
-            _serviceName = serviceName ?? throw new ArgumentNullException(nameof(serviceName));
+            _serviceName = serviceName;
         }
 
         /// <summary>

@@ -20,11 +20,6 @@ namespace System.Net.Http.Extensions.Compression.Client
         public ClientCompressionHandler(ICompressor[] compressors)
             : base(new HttpClientHandler())
         {
-            if (compressors == null || compressors.Length == 0)
-            {
-                throw new ArgumentException("At least one compressor is needed.", nameof(compressors));
-            }
-
             _compressors = compressors;
         }
 

@@ -17,9 +17,6 @@ namespace Essential.Diagnostics
 
         public override void WriteLine(string message) => Write(message);
 
-        public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id) =>
-            Forward(eventCache, source, eventType, id, null, null, null);
-
         public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string message) =>
             Forward(eventCache, source, eventType, id, message, null, null);
 
@@ -29,17 +26,8 @@ namespace Essential.Diagnostics
         public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string format, params object[] args) =>
             Forward(eventCache, source, eventType, id, args == null || args.Length == 0 ? format : string.Format(CultureInfo.InvariantCulture, format, args), null, null);
 
-        public override void TraceData(TraceEventCache eventCache, string source, TraceEventType eventType, int id, object data) =>
-            Forward(eventCache, source, eventType, id, null, null, new[] { data });
-
-        public override void TraceData(TraceEventCache eventCache, string source, TraceEventType eventType, int id, params object[] data) =>
-            Forward(eventCache, source, eventType, id, null, null, data);
-
-        public override void TraceTransfer(TraceEventCache eventCache, string source, int id, string message, Guid relatedActivityId) =>
-            Forward(eventCache, source, TraceEventType.Transfer, id, message, relatedActivityId, null);
-
         /// <summary>
-        /// Receives each event that passed the filter; message is null for data-only events.
+        /// Receives each event that passed the filter.
         /// </summary>
         protected abstract void WriteTrace(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string message, Guid? relatedActivityId, object[] data);
 

@@ -10,11 +10,6 @@ namespace Microsoft.AspNet.SignalR.Client
         /// </summary>
         public static IHubProxy<THub, TClient> CreateHubProxy<THub, TClient>(this HubConnection hubConnection, string hubName)
         {
-            if (hubConnection == null)
-            {
-                throw new System.ArgumentNullException(nameof(hubConnection));
-            }
-
             return new TypedHubProxy<THub, TClient>(hubConnection.CreateHubProxy(hubName));
         }
     }

@@ -39,11 +39,6 @@ namespace Microsoft.AspNet.SignalR.Client
         /// </summary>
         public IDisposable SubscribeOn(TClient client)
         {
-            if (client == null)
-            {
-                throw new ArgumentNullException(nameof(client));
-            }
-
             var unsubscribes = new List<Action>();
             foreach (var method in typeof(TClient).GetInterfaces().Prepend(typeof(TClient)).SelectMany(t => t.GetMethods()))
             {
@@ -58,11 +53,6 @@ namespace Microsoft.AspNet.SignalR.Client
 
         private static MethodCallExpression GetMethodCall(LambdaExpression call)
         {
-            if (call == null)
-            {
-                throw new ArgumentNullException(nameof(call));
-            }
-
             return call.Body as MethodCallExpression
                 ?? throw new ArgumentException("The expression must be a call of a hub method.", nameof(call));
         }
