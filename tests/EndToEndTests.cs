@@ -256,8 +256,9 @@ namespace RENMETIX.Tests
                 var info = new FileSourceFileInfo { Path = file, Size = 3, LastWriteTime = File.GetLastWriteTime(file) };
                 Assert.Equal(new[] { file }, await server.InitFileUploadStatuses(6, 1, false, new[] { info }, CancellationToken.None));
                 await server.UploadFile(6, 1, file, "in", CancellationToken.None);
-                var stored = (string)(await c.Server.WaitFor("UploadFile")).Data["StoredAt"];
-                Assert.Equal("x;y", File.ReadAllText(stored));
+                var uploaded = (await c.Server.WaitFor("UploadFile")).Data;
+                Assert.Equal("x;y", File.ReadAllText((string)uploaded["StoredAt"]));
+                Assert.Equal("test-client", (string)uploaded["ClientId"]);
                 Assert.Empty(await server.InitFileUploadStatuses(6, 2, false, new[] { info }, CancellationToken.None));
 
                 server.Report(new UploadDataEvent { UploadRunId = 4, TableName = "Orders", Status = UploadDataStatus.Queued });

@@ -34,39 +34,41 @@ namespace RENMETIX.Client
                 {
                     conn.ConnectionString = query.ConnectionString;
                     await conn.OpenAsync(cancellationToken).ConfigureAwait(false);
-                    DbCommand command = conn.CreateCommand();
-                    var sqlConstants = new SqlConstants(query.ProviderString, query.ConnectionString);
-                    // The schema and table names are escaped for the provider before being joined
-                    // into the SQL text, not passed as parameters.
-                    command.CommandText = @"SELECT COUNT(*) FROM " + sqlConstants.EscapedTableName(query.SchemaOwner, query.TableName);
-                    command.CommandTimeout = 120;
-                    Trace.WriteLine("Executing SQL: " + command.CommandText);
-
-                    using (var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
+                    using (DbCommand command = conn.CreateCommand())
                     {
-                        if (!(await reader.ReadAsync(cancellationToken).ConfigureAwait(false)))
-                        {
-                            throw new ApplicationException("Query didn't return a value.");
-                        }
+                        var sqlConstants = new SqlConstants(query.ProviderString, query.ConnectionString);
+                        // The schema and table names are escaped for the provider before being joined
+                        // into the SQL text, not passed as parameters.
+                        command.CommandText = @"SELECT COUNT(*) FROM " + sqlConstants.EscapedTableName(query.SchemaOwner, query.TableName);
+                        command.CommandTimeout = 120;
+                        Trace.WriteLine("Executing SQL: " + command.CommandText);
 
-                        // Providers return COUNT(*) as different types, so the value is read
-                        // untyped and narrowed below.
-                        object rowCountObj = reader.GetValue(0);
-
-                        switch (rowCountObj)
+                        using (var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
                         {
-                            case long rowCount:
-                                return rowCount;
-                            case decimal rowCountDecimal:
-                                // A decimal count above long.MaxValue makes this conversion throw,
-                                // and the catch below reports it.
-                                return Convert.ToInt64(rowCountDecimal, CultureInfo.InvariantCulture);
-                            case int rowCountInt:
-                                return rowCountInt;
-                            default:
-                                // Any other result type, such as a short, is rejected rather than
-                                // guessed at.
-                                throw new ApplicationException("Result is not int, it's " + rowCountObj.GetType().Name + "!");
+                            if (!(await reader.ReadAsync(cancellationToken).ConfigureAwait(false)))
+                            {
+                                throw new ApplicationException("Query didn't return a value.");
+                            }
+
+                            // Providers return COUNT(*) as different types, so the value is read
+                            // untyped and narrowed below.
+                            object rowCountObj = reader.GetValue(0);
+
+                            switch (rowCountObj)
+                            {
+                                case long rowCount:
+                                    return rowCount;
+                                case decimal rowCountDecimal:
+                                    // A decimal count above long.MaxValue makes this conversion throw,
+                                    // and the catch below reports it.
+                                    return Convert.ToInt64(rowCountDecimal, CultureInfo.InvariantCulture);
+                                case int rowCountInt:
+                                    return rowCountInt;
+                                default:
+                                    // Any other result type, such as a short, is rejected rather than
+                                    // guessed at.
+                                    throw new ApplicationException("Result is not int, it's " + rowCountObj.GetType().Name + "!");
+                            }
                         }
                     }
                 }

@@ -174,7 +174,7 @@ namespace C3ServerStandIn
                 _heldFiles[FileKey(fileSourceId, path)] = Tuple.Create((long)content.Length, UtcTicks(lastWriteTime));
             }
             Record("UploadFile",
-                new JObject { ["FileSourceId"] = fileSourceId, ["UploadRunId"] = uploadRunId, ["Path"] = path, ["SubFolder"] = subFolder, ["StoredAt"] = storedAt },
+                new JObject { ["FileSourceId"] = fileSourceId, ["UploadRunId"] = uploadRunId, ["Path"] = path, ["SubFolder"] = subFolder, ["StoredAt"] = storedAt, ["ClientId"] = clientId },
                 clientId, $"{path} ({content.Length} bytes) -> {storedAt}");
             return Status(200);
         }

@@ -64,9 +64,9 @@ namespace RENMETIX.Client.Connection
             }
             else
             {
-                // Stop can run while a ping is awaited; this flag keeps the handler from
-                // restarting the timer afterwards.
-                if (!_stopRequested)
+                // Stop or Dispose can run while a ping is awaited; these flags keep the handler
+                // from restarting the timer afterwards.
+                if (!_stopRequested && !_isDisposed)
                     _timer.Start();
             }
         }

@@ -18,14 +18,14 @@ namespace RENMETIX.Client.Connection
             if (exception == null)
             {
                 // Only the end and waiting-for-result steps are logged at information level; other
-                // steps without an exception go through Trace.Write, which adds no level.
+                // steps without an exception go through Trace.WriteLine, which adds no level.
                 if (status == UploadDataStatus.Ended || status == UploadDataStatus.WaitingSignalRResult)
                 {
                     Trace.TraceInformation(BuildTraceMsg(uploadArgs, status, exception, recordsRead, readTime, recordsAffected, uploadTime));
                 }
                 else
                 {
-                    Trace.Write(BuildTraceMsg(uploadArgs, status, exception, recordsRead, readTime, recordsAffected, uploadTime));
+                    Trace.WriteLine(BuildTraceMsg(uploadArgs, status, exception, recordsRead, readTime, recordsAffected, uploadTime));
                 }
             }
             else

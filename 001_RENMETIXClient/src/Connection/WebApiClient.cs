@@ -92,6 +92,7 @@ namespace RENMETIX.Client.Connection
                 BaseAddress = baseAddress,
                 Timeout = TimeSpan.FromMinutes(60)
             };
+            _httpClientWithHighTimeout.DefaultRequestHeaders.Add("ClientId", appConfig.ClientId);
             _httpClientWithHighTimeout.DefaultRequestHeaders.AcceptEncoding.Add(gzip);
             _httpClientWithHighTimeout.DefaultRequestHeaders.AcceptEncoding.Add(deflate);
             _httpClientWithHighTimeout.DefaultRequestHeaders.AcceptLanguage.Add(culture);
@@ -255,6 +256,10 @@ namespace RENMETIX.Client.Connection
 
         public async Task UploadFile(int fileSourceId, int uploadRunId, string path, string subFolder, CancellationToken cancellationToken)
         {
+            // The content is built inside the lambda, as in UploadSchema, so each retry sends a
+            // fresh file stream.
+            await HandleRetry(async ct =>
+            {
             using (var content = new MultipartFormDataContent())
             {
                 content.Headers.Add("FileSourceId", fileSourceId.ToString(CultureInfo.InvariantCulture));
@@ -273,9 +278,10 @@ namespace RENMETIX.Client.Connection
                         FileName = Path.GetFileName(path)
                     };
                     content.Add(fileContent);
-                    await HandleRetry(ct => _httpClientWithHighTimeout.PostAsync(_uploadFileUrl, content, ct), cancellationToken, _uploadFileUrl).ConfigureAwait(false);
+                    return await _httpClientWithHighTimeout.PostAsync(_uploadFileUrl, content, ct).ConfigureAwait(false);
                 }
             }
+            }, cancellationToken, _uploadFileUrl).ConfigureAwait(false);
         }
 
         public Task<UpdateCheck> UpdateCheck(CancellationToken cancellationToken)
