@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using SingleAppInstance;
 using Xunit;
@@ -33,6 +34,23 @@ namespace RENMETIX.Tests
             }
 
             SingleAppInstanceScope.Create().Dispose();
+
+            // Dispose releases the scope in full, so another thread gets it next.
+            Exception error = null;
+            var next = new Thread(() =>
+            {
+                try
+                {
+                    SingleAppInstanceScope.Create().Dispose();
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
+            });
+            next.Start();
+            next.Join();
+            Assert.Null(error);
         }
     }
 }

@@ -26,7 +26,7 @@ namespace SingleAppInstance
             var mutexSecurity = new MutexSecurity();
             mutexSecurity.AddAccessRule(mutexRule);
             bool createdNew;
-            var mutex = new Mutex(true, mutexId, out createdNew, mutexSecurity);
+            var mutex = new Mutex(false, mutexId, out createdNew, mutexSecurity);
 
             try
             {
