@@ -1,7 +1,7 @@
 using RENMETIX.Extensions;
 using DatabaseSchemaReader;
 using DatabaseSchemaReader.DataSchema;
-using Telvirio.Data.Filters;
+using DatabaseSchemaReader.Filters;
 using System;
 using System.Collections.Generic;
 using System.Threading;

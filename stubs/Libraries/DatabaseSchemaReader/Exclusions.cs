@@ -1,5 +1,5 @@
 // Stand-in for the outside library DatabaseSchemaReader (Exclusions); not the real library.
-using Telvirio.Data.Filters;
+using DatabaseSchemaReader.Filters;
 
 namespace DatabaseSchemaReader
 {

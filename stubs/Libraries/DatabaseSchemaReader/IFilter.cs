@@ -1,8 +1,7 @@
-// Stand-in for the outside library DatabaseSchemaReader (its Telvirio IFilter); not the real
-// library.
+// Stand-in for the outside library DatabaseSchemaReader (IFilter); not the real library.
 using System.Collections.Generic;
 
-namespace Telvirio.Data.Filters
+namespace DatabaseSchemaReader.Filters
 {
     /// <summary>
     /// Decides which schema objects, by name, are left out of a read.
