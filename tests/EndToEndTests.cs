@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using C3ClientAdminService;
 using C3ServerStandIn;
 using Newtonsoft.Json.Linq;
 using RENMETIX.Client;
@@ -217,7 +218,7 @@ namespace RENMETIX.Tests
             {
                 Assert.True(Is(await c.Invoke(new RestartCommand()), InvokeStatus.Success));
                 Assert.Equal("Restarting Service...", (string)(await c.Server.WaitFor("ReportBack")).Data["Message"]);
-                Assert.True(TestHost.WaitUntil(() => admin.Printed("Custom command 129 received.")));
+                Assert.True(TestHost.WaitUntil(() => admin.Printed($"Custom command {(int)CustomCommand.RunRestart} received.")));
             }
         }
 

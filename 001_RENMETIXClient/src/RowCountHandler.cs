@@ -28,9 +28,9 @@ namespace RENMETIX.Client
         {
             try
             {
-                var f = DbProviderFactories.GetFactory(query.ProviderString);
+                var factory = DbProviderFactories.GetFactory(query.ProviderString);
 
-                using (DbConnection conn = f.CreateConnection())
+                using (DbConnection conn = factory.CreateConnection())
                 {
                     conn.ConnectionString = query.ConnectionString;
                     await conn.OpenAsync(cancellationToken).ConfigureAwait(false);

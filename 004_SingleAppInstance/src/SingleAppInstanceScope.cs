@@ -17,7 +17,7 @@ namespace SingleAppInstance
             // The calling assembly must carry a GuidAttribute, or GetValue(0) throws.
             var guid =
                 ((GuidAttribute)Assembly.GetCallingAssembly().GetCustomAttributes(typeof(GuidAttribute), false).GetValue(0))
-                .Value.ToString();
+                .Value;
             // Global\ shares the name across all sessions, so a guid g becomes Global\{g}.
             var mutexId = $@"Global\{{{guid}}}";
             // Everyone gets full control so copies run by other users can open the mutex.
@@ -25,8 +25,7 @@ namespace SingleAppInstance
             var mutexRule = new MutexAccessRule(securityIdentifier, MutexRights.FullControl, AccessControlType.Allow);
             var mutexSecurity = new MutexSecurity();
             mutexSecurity.AddAccessRule(mutexRule);
-            bool createdNew;
-            var mutex = new Mutex(false, mutexId, out createdNew, mutexSecurity);
+            var mutex = new Mutex(false, mutexId, out _, mutexSecurity);
 
             try
             {

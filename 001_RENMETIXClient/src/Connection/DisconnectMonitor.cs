@@ -17,7 +17,7 @@ namespace RENMETIX.Client.Connection
         private readonly HubConnection _hubConnection;
         private readonly IHubProxy<IC3Hub, IC3Client> _hubProxy;
         private volatile bool _stopRequested;
-        private readonly System.Timers.Timer _timer = new Timer(10000);
+        private readonly Timer _timer = new Timer(10000);
         private bool _isDisposed;
 
         public DisconnectMonitor(HubConnection hubConnection, IHubProxy<IC3Hub, IC3Client> hubProxy)

@@ -28,7 +28,7 @@ namespace RENMETIX.Client.Transactions
         /// <summary>
         /// Always throws; callers must use Execute.
         /// </summary>
-        public Task<TResult> ExecuteInNewScope<TResult>(IQuery<TResult> command, CancellationToken cancellationToken)
+        public Task<TResult> ExecuteInNewScope<TResult>(IQuery<TResult> query, CancellationToken cancellationToken)
         {
             throw new NotSupportedException();
         }
