@@ -157,14 +157,14 @@ namespace RENMETIX.Client.Connection
             // retry is also needed: sometimes IOException occurs: "Unable to read data from the transport connection: An existing connection was forcibly closed by the remote host"
 
             HttpResponseMessage httpResponseMessage = await HandleRetry(async ct =>
-                {
+            {
                 // The data is zipped again on every attempt, for the same reason as in
                 // UploadSchema.
                 using (Stream zippedStream = Zipper.Zip(data))
                 {
-                        // A new args object is built per attempt, so the caller's object never
-                        // receives the per-attempt stream.
-                        var args = new UploadDataArgs(null, null) { ClientId = uploadArgs.ClientId,
+                    // A new args object is built per attempt, so the caller's object never
+                    // receives the per-attempt stream.
+                    var args = new UploadDataArgs(null, null) { ClientId = uploadArgs.ClientId,
                         DbSourceId = uploadArgs.DbSourceId,
                         UploadRunId = uploadArgs.UploadRunId,
                         TableName = uploadArgs.TableName,
@@ -173,10 +173,10 @@ namespace RENMETIX.Client.Connection
                         InvariantCulture = true,
                         Data = zippedStream,
                         UnzippedSize = data.Length };
-                        return await _httpClientWithoutCompression.PostAsync(
+                    return await _httpClientWithoutCompression.PostAsync(
                         _uploadDataUrl,
-                            args,
-                            new UploadDataArgsFormatter(),
+                        args,
+                        new UploadDataArgsFormatter(),
                         ct).ConfigureAwait(false);
                 }
             }, cancellationToken, _uploadDataUrl).ConfigureAwait(false);
@@ -204,17 +204,17 @@ namespace RENMETIX.Client.Connection
                 {
                     try
                     {
-                    HttpResponseMessage httpResponseMessage = await httpRequestFunction(ct).ConfigureAwait(false);
+                        HttpResponseMessage httpResponseMessage = await httpRequestFunction(ct).ConfigureAwait(false);
 
                         // A non-success status is turned into an ApiException, so a response with
                         // an error status is never returned to the caller.
                         if (!httpResponseMessage.IsSuccessStatusCode)
                         {
-                        throw await ApiException.FromHttpResponseMessage(httpResponseMessage).ConfigureAwait(false);
+                            throw await ApiException.FromHttpResponseMessage(httpResponseMessage).ConfigureAwait(false);
                         }
 
-                    return httpResponseMessage;
-                }
+                        return httpResponseMessage;
+                    }
                     catch (TaskCanceledException)
                     {
                         if (!ct.IsCancellationRequested)
@@ -260,27 +260,27 @@ namespace RENMETIX.Client.Connection
             // fresh file stream.
             await HandleRetry(async ct =>
             {
-            using (var content = new MultipartFormDataContent())
-            {
-                content.Headers.Add("FileSourceId", fileSourceId.ToString(CultureInfo.InvariantCulture));
-                content.Headers.Add("UploadRunId", uploadRunId.ToString(CultureInfo.InvariantCulture));
-                content.Headers.Add("Path", path);
-                content.Headers.Add("SubFolder", subFolder);
-                // The local last write time is sent as a JSON-encoded date string.
-                content.Headers.Add("LastWriteTime", JsonConvert.ToString(File.GetLastWriteTime(path)));
-                // FileShare.ReadWrite allows reading a file that another process still has open
-                // for writing.
-                using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                using (var fileContent = new StreamContent(fs))
+                using (var content = new MultipartFormDataContent())
                 {
-                    fileContent.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment")
+                    content.Headers.Add("FileSourceId", fileSourceId.ToString(CultureInfo.InvariantCulture));
+                    content.Headers.Add("UploadRunId", uploadRunId.ToString(CultureInfo.InvariantCulture));
+                    content.Headers.Add("Path", path);
+                    content.Headers.Add("SubFolder", subFolder);
+                    // The local last write time is sent as a JSON-encoded date string.
+                    content.Headers.Add("LastWriteTime", JsonConvert.ToString(File.GetLastWriteTime(path)));
+                    // FileShare.ReadWrite allows reading a file that another process still has open
+                    // for writing.
+                    using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    using (var fileContent = new StreamContent(fs))
                     {
-                        FileName = Path.GetFileName(path)
-                    };
-                    content.Add(fileContent);
-                    return await _httpClientWithHighTimeout.PostAsync(_uploadFileUrl, content, ct).ConfigureAwait(false);
+                        fileContent.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment")
+                        {
+                            FileName = Path.GetFileName(path)
+                        };
+                        content.Add(fileContent);
+                        return await _httpClientWithHighTimeout.PostAsync(_uploadFileUrl, content, ct).ConfigureAwait(false);
+                    }
                 }
-            }
             }, cancellationToken, _uploadFileUrl).ConfigureAwait(false);
         }
 
