@@ -170,8 +170,8 @@ namespace RENMETIX.Client
                 if (eventCache.LogicalOperationStack != null && eventCache.LogicalOperationStack.Count > 0)
                 {
                     var stringBuilder = new StringBuilder();
-                    // Operations are joined with ", " in enumeration order, e.g. two ids give "a,
-                    // b".
+                    // Operations are joined with ", " in enumeration order, e.g. two ids give
+                    // "a, b".
                     foreach (var operationId in eventCache.LogicalOperationStack)
                     {
                         if (stringBuilder.Length > 0)
@@ -221,8 +221,8 @@ namespace RENMETIX.Client
                         stringBuilder.Append(", ");
                     }
 
-                    // Null items add nothing but keep their separator, so [1, null, 2] becomes "1,
-                    // , 2".
+                    // Null items add nothing but keep their separator, so [1, null, 2] becomes
+                    // "1, , 2".
                     if (data[i] != null)
                     {
                         stringBuilder.Append(data[i]);
